@@ -407,3 +407,22 @@ internal static class PortalNetwork
         return nview != null && nview.IsValid() ? nview.GetZDO() : null;
     }
 }
+
+/// <summary>A portal as the server reports it (the list and the main portal).</summary>
+internal struct PortalInfo
+{
+    public ZDOID Id;
+    public string Tag;
+    public string Prefab;
+    public Vector3 Position;
+    public Quaternion Rotation;
+    public bool IsMain;
+}
+
+/// <summary>Where a selector portal leads, as stored in its ZDO.</summary>
+internal struct PortalLink
+{
+    public string Tag;
+    public Vector3 Position;
+    public Quaternion Rotation;
+}

@@ -61,6 +61,21 @@ namespace PortalSelector
         }
     }
 
+    /// <summary>Where tagged portals lead (see the ReturnToMain setting).</summary>
+    public enum ReturnToMainMode
+    {
+        Off,
+        UnpairedOnly,
+        Always
+    }
+
+    public enum UiLanguage
+    {
+        Auto,
+        English,
+        Korean
+    }
+
     // Shows the map the game itself uses for the large map (the M key map).
     // The clone keeps the game's fog-of-war material and renders at the given screen position.
     internal static class GameMapView
@@ -204,6 +219,13 @@ namespace PortalSelector
             }
             object selected = Traverse.Create(Localization.instance).Method("GetSelectedLanguage").GetValue();
             return (selected as string) == "Korean";
+        }
+
+        /// <summary>The text of a key in the current language, with {0}.. filled from args.</summary>
+        public static string T(string key, params object[] args)
+        {
+            string text = Table[key][IsKorean ? 1 : 0];
+            return args.Length == 0 ? text : string.Format(text, args);
         }
 
         private static readonly Dictionary<string, string[]> Table = new Dictionary<string, string[]>

@@ -46,5 +46,11 @@ internal static class World
     /// <summary>The texts drawn last frame (tags left out).</summary>
     public static string[] Screen => GUI.Drawn.Where(r => r.Kind != "Texture").Select(r => Host.Plain(r.Text)).ToArray();
 
-    public static GUIRecord Control(string text) => GUI.Drawn.Last(r => Host.Plain(r.Text) == text);
+    public static GUIRecord Control(string text) => GUI.Drawn.First(r => Host.Plain(r.Text) == text);
+
+    /// <summary>The rows of the list, label then distance.</summary>
+    public static string[] List => GUI.Drawn.Where(r => r.Kind == "Label" && r.Rect.x < 700f && r.Rect.y > 260f && r.Rect.y < 800f)
+        .Select(r => r.Text).ToArray();
+
+    public static string Hover(this Host host) => host.Do("show").Split('\n')[0];
 }

@@ -21,7 +21,12 @@ internal static class World
 
     public static Host New(bool client = false) => New(out _, client);
 
-    public static Host New(out string printed, bool client = false) => Capture(() => new Host(client), out printed);
+    // The player closes the window before leaving the world.
+    public static Host New(out string printed, bool client = false)
+    {
+        if (PortalSelector.PortalSelectorUI.IsOpen) PortalSelector.PortalSelectorUI.Instance.Close();
+        return Capture(() => new Host(client), out printed);
+    }
 
     /// <summary>Runs the commands (one a line) and returns what was printed.</summary>
     public static string Do(this Host host, string commands)
@@ -51,6 +56,13 @@ internal static class World
     /// <summary>The rows of the list, label then distance.</summary>
     public static string[] List => GUI.Drawn.Where(r => r.Kind == "Label" && r.Rect.x < 700f && r.Rect.y > 260f && r.Rect.y < 800f)
         .Select(r => r.Text).ToArray();
+
+    /// <summary>The screen point of the map pin labelled so (its icon is drawn just before the label).</summary>
+    public static Vector2 Pin(string label)
+    {
+        int i = GUI.Drawn.FindIndex(r => r.Kind == "Label" && r.Rect.x > 720f && Host.Plain(r.Text) == label);
+        return GUI.Drawn.Take(i).Last(r => r.Kind == "Texture").Rect.center;
+    }
 
     public static string Hover(this Host host) => host.Do("show").Split('\n')[0];
 }

@@ -157,12 +157,14 @@ namespace UnityEngine
             return ToScreen(r).Contains(m) && _clip.Contains(m);
         }
 
-        private static void Record(string kind, Rect r, string text, GUIStyle style, Texture texture = null)
+        private static void Record(string kind, Rect r, string text, Font font, Texture texture = null)
         {
-            Font font = style == null ? null : style.font ?? skin.font;
             if (Event.current.type != EventType.Repaint || !ToScreen(r).Overlaps(_clip)) return;
             Drawn.Add(new GUIRecord { Kind = kind, Rect = ToScreen(r), Text = text, Enabled = enabled, Font = font, Texture = texture });
         }
+
+        // Like Unity, a control drawn without a style throws.
+        private static Font FontOf(GUIStyle style) => style.font ?? skin.font;
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
         {
@@ -183,15 +185,15 @@ namespace UnityEngine
 
         public static void EndScrollView() => Pop();
 
-        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", position, content.text, style);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, FontOf(style));
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("Box", position, content.text, FontOf(style));
         public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
 
         // True for a left MouseDown inside while enabled; the event is used.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            Record("Button", position, content.text, style);
+            Record("Button", position, content.text, FontOf(style));
             Event e = Event.current;
             if (e.type != EventType.MouseDown || !enabled || !Hit(position)) return false;
             e.Use();
@@ -218,7 +220,7 @@ namespace UnityEngine
                 else if (e.character >= ' ' && text.Length < maxLength) text += e.character;
                 e.Use();
             }
-            Record("TextField", position, text, skin.textField);
+            Record("TextField", position, text, FontOf(skin.textField));
             return text;
         }
 

@@ -97,7 +97,7 @@ public sealed class Host
                     StandInLoop.PressKey(char.IsLetter(c) ? KeyCode.A + (char.ToLowerInvariant(c) - 'a') : char.IsDigit(c) ? KeyCode.Alpha0 + (c - '0') : KeyCode.None, c);
                 break;
             case "click":
-                GUIRecord control = GUI.Drawn.FirstOrDefault(r => r.Kind != "Texture" && Plain(r.Text) == rest)
+                DrawnControl control = StandInLoop.Drawn.FirstOrDefault(r => r.Kind != "Texture" && Plain(r.Text) == rest)
                     ?? throw new ArgumentException($"nothing on screen reads '{rest}'");
                 StandInLoop.Click(control.Rect.center);
                 break;
@@ -176,8 +176,8 @@ public sealed class Host
             Console.WriteLine($"RawImage {image.gameObject.name} {image.texture.name} {Box(screen)} uv {image.uvRect} " +
                 FormattableString.Invariant($"zoom {image.material.GetFloat("_zoom"):0.###} centre {image.material.GetVector("_mapCenter")}"));
         }
-        GUIRecord last = null;
-        foreach (GUIRecord r in GUI.Drawn)
+        DrawnControl last = null;
+        foreach (DrawnControl r in StandInLoop.Drawn)
         {
             // Shadow and outline passes repeat a text a pixel or two away: one line is enough.
             bool again = last != null && last.Kind == r.Kind && last.Text == r.Text

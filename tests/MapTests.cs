@@ -48,7 +48,7 @@ public class MapTests
             Host host = World.New();
             host.Do("portal portal_wood 0 0\nexplore 0 0 600\ngoto 1\nkey E");
             Assert.Null(GameMap);
-            Assert.Contains(GUI.Drawn, r => r.Text == "_mapTexture");
+            Assert.Contains(StandInLoop.Drawn, r => r.Text == "_mapTexture");
             var fog = (Texture2D)MinimapData.FogTexture;
             Assert.Equal(0f, fog.GetPixel(fog.width / 2, fog.height / 2).a);
             Assert.True(fog.GetPixel(fog.width / 2 + 20, fog.height / 2).a > 0.9f);

@@ -49,19 +49,19 @@ internal static class World
     }
 
     /// <summary>The texts drawn last frame (tags left out).</summary>
-    public static string[] Screen => GUI.Drawn.Where(r => r.Kind != "Texture").Select(r => Host.Plain(r.Text)).ToArray();
+    public static string[] Screen => StandInLoop.Drawn.Where(r => r.Kind != "Texture").Select(r => Host.Plain(r.Text)).ToArray();
 
-    public static GUIRecord Control(string text) => GUI.Drawn.First(r => Host.Plain(r.Text) == text);
+    public static DrawnControl Control(string text) => StandInLoop.Drawn.First(r => Host.Plain(r.Text) == text);
 
     /// <summary>The rows of the list, label then distance.</summary>
-    public static string[] List => GUI.Drawn.Where(r => r.Kind == "Label" && r.Rect.x < 700f && r.Rect.y > 260f && r.Rect.y < 800f)
+    public static string[] List => StandInLoop.Drawn.Where(r => r.Kind == "Label" && r.Rect.x < 700f && r.Rect.y > 260f && r.Rect.y < 800f)
         .Select(r => r.Text).ToArray();
 
     /// <summary>The screen point of the map pin labelled so (its icon is drawn just before the label).</summary>
     public static Vector2 Pin(string label)
     {
-        int i = GUI.Drawn.FindIndex(r => r.Kind == "Label" && r.Rect.x > 720f && Host.Plain(r.Text) == label);
-        return GUI.Drawn.Take(i).Last(r => r.Kind == "Texture").Rect.center;
+        int i = StandInLoop.Drawn.FindIndex(r => r.Kind == "Label" && r.Rect.x > 720f && Host.Plain(r.Text) == label);
+        return StandInLoop.Drawn.Take(i).Last(r => r.Kind == "Texture").Rect.center;
     }
 
     public static string Hover(this Host host) => host.Do("show").Split('\n')[0];

@@ -93,16 +93,6 @@ namespace UnityEngine
         public GUIStyle box, label, button, textField, window, verticalScrollbar, verticalScrollbarThumb;
     }
 
-    /// <summary>One control or named texture drawn during the last Repaint, in screen coordinates.</summary>
-    public sealed class GUIRecord
-    {
-        public string Kind, Text;
-        public Rect Rect;
-        public bool Enabled;
-        public Font Font;
-        public Texture Texture;
-    }
-
     public static class GUIUtility
     {
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
@@ -113,7 +103,6 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
 
-        public static readonly List<GUIRecord> Drawn = new List<GUIRecord>();
         internal static Vector2 Origin;
         private static Rect _clip;
         private static readonly Stack<(Vector2, Rect)> Areas = new Stack<(Vector2, Rect)>();
@@ -157,10 +146,10 @@ namespace UnityEngine
             return ToScreen(r).Contains(m) && _clip.Contains(m);
         }
 
-        private static void Record(string kind, Rect r, string text, Font font, Texture texture = null)
+        private static void Record(string kind, Rect r, string text, Font font)
         {
             if (Event.current.type != EventType.Repaint || !ToScreen(r).Overlaps(_clip)) return;
-            Drawn.Add(new GUIRecord { Kind = kind, Rect = ToScreen(r), Text = text, Enabled = enabled, Font = font, Texture = texture });
+            StandInLoop.Drawn.Add(new DrawnControl { Kind = kind, Rect = ToScreen(r), Text = text, Enabled = enabled, Font = font });
         }
 
         // Like Unity, a control drawn without a style throws.
@@ -231,7 +220,7 @@ namespace UnityEngine
 
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
         {
-            if (!string.IsNullOrEmpty(image.name)) Record("Texture", position, image.name, null, image);
+            if (!string.IsNullOrEmpty(image.name)) Record("Texture", position, image.name, null);
         }
     }
 }

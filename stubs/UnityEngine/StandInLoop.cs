@@ -12,6 +12,9 @@ namespace UnityEngine
     {
         public const float FrameSeconds = 0.1f;
 
+        /// <summary>What the last Repaint drew: each control and each named texture.</summary>
+        public static readonly List<DrawnControl> Drawn = new List<DrawnControl>();
+
         private static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         private static readonly List<MonoBehaviour> NotStarted = new List<MonoBehaviour>();
         private static readonly List<Event> Queued = new List<Event>();
@@ -60,7 +63,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Running()) Send(b, "LateUpdate");
 
             Queued.Add(new Event { type = EventType.Repaint, screenMouse = _mouse });
-            GUI.Drawn.Clear();
+            Drawn.Clear();
             foreach (Event e in Queued)
             {
                 foreach (MonoBehaviour b in Running())
@@ -119,5 +122,14 @@ namespace UnityEngine
         {
             for (int i = 0; i < Math.Abs(steps); i++) Mouse(EventType.ScrollWheel, at, new Vector2(0f, steps > 0 ? -3f : 3f));
         }
+    }
+
+    /// <summary>One control or named texture drawn during a Repaint, in screen coordinates.</summary>
+    public sealed class DrawnControl
+    {
+        public string Kind, Text;
+        public Rect Rect;
+        public bool Enabled;
+        public Font Font;
     }
 }

@@ -75,6 +75,7 @@ public sealed class Host
             case "portal":
                 if (ZNetScene.instance.GetPrefab(w[1]) == null) throw new ArgumentException($"no prefab '{w[1]}'");
                 ZDO zdo = ZDOMan.instance.CreateNewZDO(Ground(w, 2), w[1]);
+                zdo.SetRotation(Quaternion.identity); // facing north
                 zdo.Set(ZDOVars.s_tag, string.Join(" ", w.Skip(4)));
                 _portals.Add(zdo);
                 Console.WriteLine($"portal {_portals.Count}: {w[1]} at ({w[2]}, {w[3]}) tag '{zdo.GetString(ZDOVars.s_tag)}'");

@@ -152,7 +152,6 @@ public class ZPackage
     internal static object Cross(object arg) => arg is ZPackage p ? new ZPackage(p.GetArray()) : arg;
 
     public void Write(int data) => _writer.Write(data);
-    public void Write(long data) => _writer.Write(data);
     public void Write(bool data) => _writer.Write(data);
     public void Write(string data) => _writer.Write(data);
 
@@ -176,7 +175,6 @@ public class ZPackage
     }
 
     public int ReadInt() => _reader.ReadInt32();
-    public long ReadLong() => _reader.ReadInt64();
     public bool ReadBool() => _reader.ReadBoolean();
     public string ReadString() => _reader.ReadString();
     public ZDOID ReadZDOID() => new ZDOID(_reader.ReadInt64(), _reader.ReadUInt32());

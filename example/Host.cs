@@ -125,6 +125,7 @@ public sealed class Host
                 for (int i = 1; i < Math.Round(F(w[1]) / StandInLoop.FrameSeconds); i++) StandInLoop.Frame();
                 break;
             case "show":
+                StandInLoop.Frame(); // what the player sees next: OnGUI's changes take hold the frame after
                 Show();
                 break;
             case "ward":

@@ -94,7 +94,11 @@ public class ActionTests
     public void XCloseEscapeWalkingAwayAndDyingClose()
     {
         Host host = World.New();
-        host.Do("portal portal_wood 0 0");
+        host.Do("portal portal_wood 0 0\nportal portal_wood 0 30\ngoto 2\nkey E");
+        // The portal is broken while the window is open: its game map goes too.
+        UnityEngine.Object.Destroy(host.Portal(2).gameObject);
+        host.Do("wait 0.1");
+        Assert.False(GameMapView.Active);
         foreach (string way in new[] { "click X", "click Close", "key Escape", "walk 0 11", "die" })
         {
             host.Do("goto 1\nkey E\nwalk 0 7");

@@ -114,7 +114,11 @@ namespace PortalSelector
         private void Update()
         {
             PortalNetwork.Tick();
-            if (!IsOpen) return;
+            if (!IsOpen)
+            {
+                if (GameMapView.Active) Close(); // the portal was destroyed while open
+                return;
+            }
 
             var player = Player.m_localPlayer;
             if (player == null || player.IsDead() ||

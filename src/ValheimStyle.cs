@@ -412,7 +412,7 @@ namespace PortalSelector
             s.hover.background = MakeButtonTex(
                 new Color(0.36f, 0.27f, 0.18f), new Color(0.20f, 0.15f, 0.10f), Gold);
             s.active.background = MakeButtonTex(
-                new Color(0.12f, 0.09f, 0.06f), new Color(0.20f, 0.15f, 0.10f), new Color(0.8f, 0.62f, 0.36f));
+                new Color(0.12f, 0.09f, 0.06f), new Color(0.20f, 0.15f, 0.10f), BronzeLight);
             s.normal.textColor = Text;
             s.hover.textColor = Gold;
             s.active.textColor = Selected;
@@ -503,7 +503,7 @@ namespace PortalSelector
                     int d = Mathf.Min(Mathf.Min(x, y), Mathf.Min(size - 1 - x, size - 1 - y));
                     Color c;
                     if (d == 0) c = Ink;
-                    else if (d == 1) c = new Color(0.8f, 0.62f, 0.36f);   // bronze highlight line
+                    else if (d == 1) c = BronzeLight;                      // bronze highlight line
                     else if (d == 2) c = Bronze;
                     else if (d == 3) c = Bronze * 0.7f;
                     else if (d == 4) c = Ink;                              // dark rim
@@ -634,7 +634,7 @@ namespace PortalSelector
                     float d = (Mathf.Abs(x - half) + Mathf.Abs(y - half)) / half;
                     Color c = d > 1f ? Color.clear
                         : d > 0.72f ? Ink
-                        : Color.Lerp(new Color(0.8f, 0.62f, 0.36f), Gold, 1f - d);
+                        : Color.Lerp(BronzeLight, Gold, 1f - d);
                     t.SetPixel(x, y, c);
                 }
             }
@@ -654,7 +654,7 @@ namespace PortalSelector
                     int d = Mathf.Min(Mathf.Min(x, y), Mathf.Min(size - 1 - x, size - 1 - y));
                     Color c;
                     if (d == 0) c = Ink;
-                    else if (d == 1) c = new Color(0.8f, 0.62f, 0.36f);   // bronze rim line
+                    else if (d == 1) c = BronzeLight;                      // bronze rim line
                     else if (d == 2) c = Bronze;
                     else if (d < 7) c = Color.Lerp(woodLight, woodDark, (d - 3) / 3f);
                     else if (d == 7) c = Bronze * 0.8f;

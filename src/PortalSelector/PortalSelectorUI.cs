@@ -468,7 +468,8 @@ namespace PortalSelector
 
         private static Rect MapInner(Rect mapRect)
         {
-            return new Rect(mapRect.x + 9f, mapRect.y + 9f, mapRect.width - 18f, mapRect.height - 18f);
+            return new Rect(mapRect.x + MapFrameWidth, mapRect.y + MapFrameWidth,
+                mapRect.width - 2f * MapFrameWidth, mapRect.height - 2f * MapFrameWidth);
         }
 
         private void DrawMap(Rect rect)

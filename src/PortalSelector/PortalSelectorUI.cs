@@ -270,7 +270,7 @@ namespace PortalSelector
             ValheimStyle.ShadowLabel(new Rect(0, 10, w, 38), title, ValheimStyle.Title, ValheimStyle.Gold);
             ValheimStyle.DrawDivider(40f, 52f, w - 80f);
 
-            if (GUI.Button(new Rect(w - WindowPad - 34f, MarkerHitRadius, 34f, MapButtonSize), "X", ValheimStyle.CloseButton))
+            if (GUI.Button(new Rect(w - WindowPad - 34f, 14f, 34f, 32f), "X", ValheimStyle.CloseButton))
             {
                 Close();
                 return;
@@ -313,10 +313,10 @@ namespace PortalSelector
         private static void ComputeLayout(float w, float h, out Rect listRect, out Rect mapRect)
         {
             float topY = 112f;
-            float height = h - WindowPad - BottomHeight - MarkerHitRadius - topY;
+            float height = h - WindowPad - BottomHeight - 14f - topY;
             listRect = new Rect(WindowPad, topY, ListWidth, height);
-            float mapX = listRect.xMax + MarkerHitRadius;
-            mapRect = new Rect(mapX, topY, w - WindowPad - listRect.xMax - MarkerHitRadius, height);
+            float mapX = listRect.xMax + 14f;
+            mapRect = new Rect(mapX, topY, w - WindowPad - listRect.xMax - 14f, height);
         }
 
         private Rect ScreenMapHole()
@@ -336,7 +336,7 @@ namespace PortalSelector
             {
                 bool timedOut = Time.unscaledTime - _requestTime > RequestTimeout;
                 string msg = timedOut ? Lang.T("no_response") : Lang.T("loading");
-                GUI.Label(new Rect(content.x + MarkerHitRadius, content.y + MarkerHitRadius, content.width - 28f, 60f),
+                GUI.Label(new Rect(content.x + 14f, content.y + 14f, content.width - 28f, 60f),
                     msg, ValheimStyle.LabelDim);
                 return;
             }
@@ -344,13 +344,13 @@ namespace PortalSelector
             if (_visible.Count == 0)
             {
                 string msg = _portals.Count == 0 ? Lang.T("no_portals") : Lang.T("no_results");
-                GUI.Label(new Rect(content.x + MarkerHitRadius, content.y + MarkerHitRadius, content.width - 28f, 40f),
+                GUI.Label(new Rect(content.x + 14f, content.y + 14f, content.width - 28f, 40f),
                     msg, ValheimStyle.LabelDim);
                 return;
             }
 
             int vCount = _visible.Count;
-            var viewRect = new Rect(0, 0, content.width - MarkerHitRadius, vCount * ItemHeight);
+            var viewRect = new Rect(0, 0, content.width - 14f, vCount * ItemHeight);
             _listScroll = GUI.BeginScrollView(content, _listScroll, viewRect);
 
             int first = Mathf.Max(0, (int)(_listScroll.y / ItemHeight));
@@ -368,7 +368,7 @@ namespace PortalSelector
                     _zoom = Mathf.Max(_zoom, 6f);
                 }
 
-                GUI.Label(new Rect(itemRect.x + MarkerHitRadius, itemRect.y, itemRect.width - 90f, itemRect.height),
+                GUI.Label(new Rect(itemRect.x + 14f, itemRect.y, itemRect.width - 90f, itemRect.height),
                     _labels[i], selected ? ValheimStyle.ListTagSelected : ValheimStyle.ListTag);
 
                 float dist = DistanceTo(_portals[i]);
@@ -379,7 +379,7 @@ namespace PortalSelector
                 {
                     var prev = GUI.color;
                     GUI.color = new Color(1f, 1f, 1f, 0.06f);
-                    GUI.DrawTexture(new Rect(itemRect.x + 10f, itemRect.yMax, itemRect.width - WindowPad, 1f),
+                    GUI.DrawTexture(new Rect(itemRect.x + 10f, itemRect.yMax, itemRect.width - 20f, 1f),
                         Texture2D.whiteTexture);
                     GUI.color = prev;
                 }
@@ -409,7 +409,7 @@ namespace PortalSelector
 
             // Button row on the right of the bottom panel.
             float btnY = rect.y + (rect.height - 44f) / 2f;
-            float btnX = rect.xMax - 560f - MapButtonSize;
+            float btnX = rect.xMax - 592f;
 
             GUI.enabled = haveSelection;
             if (GUI.Button(new Rect(btnX, btnY, 112f, 44f), Lang.T("btn_connect"), ValheimStyle.PrimaryButton))
@@ -577,7 +577,7 @@ namespace PortalSelector
             }
             else
             {
-                GUI.Label(new Rect(WindowPad, WindowPad, local.width - 40f, 30f), Lang.T("no_map"), ValheimStyle.LabelDim);
+                GUI.Label(new Rect(20f, 20f, local.width - 40f, 30f), Lang.T("no_map"), ValheimStyle.LabelDim);
             }
 
             GUI.DrawTexture(local, ValheimStyle.Vignette, ScaleMode.StretchToFill);
@@ -688,7 +688,7 @@ namespace PortalSelector
 
         private void DrawLegend(Rect local)
         {
-            float w = WindowPad;
+            float w = 20f;
             string[] labels = { Lang.T("legend_selected"), Lang.T("legend_linked"), Lang.T("main_short"), Lang.T("current_portal") };
             Color[] colors = { ValheimStyle.Selected, ValheimStyle.Linked, MainColor, CurrentColor };
             Vector2[] sizes = new Vector2[labels.Length];

@@ -176,17 +176,17 @@ namespace PortalSelector
             _labels.Clear();
             for (int i = 0; i < _portals.Count; i++)
             {
-                int ordinal = 0, samePrefabCount = 0;
+                int ordinal = 0, sameTagCount = 0;
                 for (int j = 0; j < _portals.Count; j++)
                 {
                     if (_portals[j].Tag == _portals[i].Tag)
                     {
-                        samePrefabCount++;
+                        sameTagCount++;
                         if (j <= i) ordinal++;
                     }
                 }
                 string baseLabel = SafeText(PortalNetwork.DisplayTag(_portals[i].Tag));
-                if (samePrefabCount > 1) baseLabel += " #" + ordinal;
+                if (sameTagCount > 1) baseLabel += " #" + ordinal;
                 _labels.Add(_portals[i].IsMain && !string.IsNullOrEmpty(_portals[i].Tag)
                     ? Lang.T("main_tag") + baseLabel : baseLabel);
             }
@@ -357,7 +357,7 @@ namespace PortalSelector
             int last = Mathf.Min(vCount - 1, (int)((_listScroll.y + content.height) / ItemHeight) + 1);
             for (int v = first; v <= last; v++)
             {
-                    int i = _visible[v];
+                int i = _visible[v];
                 bool selected = i == _selected;
                 var itemRect = new Rect(0, v * ItemHeight, viewRect.width, ItemHeight - 1f);
 
@@ -588,8 +588,8 @@ namespace PortalSelector
         {
             Vector2 p = WorldToLocal(local, uv, world);
             float size = PortalIconSize * scale;
-            float minimap = size + 24f;
-            if (p.x < -minimap || p.y < -minimap || p.x > local.width + minimap || p.y > local.height + minimap) return;
+            float margin = size + 24f;
+            if (p.x < -margin || p.y < -margin || p.x > local.width + margin || p.y > local.height + margin) return;
 
             var old = GUI.color;
 

@@ -83,9 +83,9 @@ internal static class PortalHoverTextPatch
                        Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] ") + Lang.T("hover_selector")
                      + "\n" + Localization.instance.Localize("[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] $piece_portal_settag");
         }
-        else if (PortalNetwork.TryGetMainRoute(__instance, out var main2))
+        else if (PortalNetwork.TryGetMainRoute(__instance, out var mainPortal))
         {
-            __result += "\n<color=#ffcc5c>" + Lang.T("hover_to_main", PortalSelectorUI.SafeText(PortalNetwork.DisplayTag(main2.Tag))) + "</color>";
+            __result += $"\n<color={MainColor}>" + Lang.T("hover_to_main", PortalSelectorUI.SafeText(PortalNetwork.DisplayTag(mainPortal.Tag))) + "</color>";
         }
     }
 }

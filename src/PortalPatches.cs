@@ -147,8 +147,7 @@ internal static class PortalTargetFoundPatch
     private static IEnumerable<MethodBase> TargetMethods()
         => AccessTools.GetDeclaredMethods(typeof(TeleportWorld))
             .Where(m => (m.Name == "TargetFound" || m.Name == "HaveTarget")
-                        && m.ReturnType == typeof(bool) && m.GetParameters().Length == 0)
-            .Cast<MethodBase>();
+                        && m.ReturnType == typeof(bool) && m.GetParameters().Length == 0);
 
     private static bool Prepare() => TargetMethods().Any();
 
@@ -169,7 +168,7 @@ internal static class BlockTakeInputPatch
 {
     private static IEnumerable<MethodBase> TargetMethods()
         => new[] { typeof(PlayerController), typeof(Player) }.SelectMany(AccessTools.GetDeclaredMethods)
-            .Where(m => m.Name == "TakeInput" && m.ReturnType == typeof(bool)).Cast<MethodBase>();
+            .Where(m => m.Name == "TakeInput" && m.ReturnType == typeof(bool));
 
     private static bool Prepare() => TargetMethods().Any();
 
@@ -187,7 +186,7 @@ internal static class BlockGuiUpdatePatch
     private static IEnumerable<MethodBase> TargetMethods()
         => new[] { typeof(Menu), typeof(InventoryGui), typeof(Minimap) }
             .Select(t => AccessTools.DeclaredMethod(t, "Update"))
-            .Where(m => m != null).Cast<MethodBase>();
+            .Where(m => m != null);
 
     private static bool Prepare() => TargetMethods().Any();
 
@@ -201,7 +200,7 @@ internal static class MouseCapturePatch
 {
     private static IEnumerable<MethodBase> TargetMethods()
         => AccessTools.GetDeclaredMethods(typeof(GameCamera))
-            .Where(m => m.Name == "UpdateMouseCapture").Cast<MethodBase>();
+            .Where(m => m.Name == "UpdateMouseCapture");
 
     private static bool Prepare() => TargetMethods().Any();
 

@@ -409,7 +409,7 @@ namespace PortalSelector
 
             // Button row on the right of the bottom panel.
             float btnY = rect.y + (rect.height - 44f) / 2f;
-            float btnX = rect.xMax - 592f;
+            float btnX = rect.xMax - (5 * 112f + 4 * 8f);
 
             GUI.enabled = haveSelection;
             if (GUI.Button(new Rect(btnX, btnY, 112f, 44f), Lang.T("btn_connect"), ValheimStyle.PrimaryButton))
